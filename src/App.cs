@@ -94,7 +94,7 @@ namespace DllFix
 
         private static string CrashLogPath()
         {
-            var dir = AppDataRoot();
+            var dir = SettingsStore.AppDataRoot();
             // The folder is created on every call, so both the dialog text and the log write can
             // rely on it existing.
             Directory.CreateDirectory(dir);

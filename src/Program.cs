@@ -86,16 +86,8 @@ namespace DllFix
             Log.Init();
             Log.Info("license=" + License.BadgeText + " machine=" + License.Current.Machine);
 
-            var app = new Application();
+            var app = new App();
             app.ShutdownMode = ShutdownMode.OnLastWindowClose;
-            app.DispatcherUnhandledException += (s, e) =>
-            {
-                Log.Error("dispatcher unhandled", e.Exception);
-                MessageBox.Show("发生未处理异常：" + e.Exception.Message + "\n\n详细信息已写入 Logs\\。",
-                    "DllSmith", MessageBoxButton.OK, MessageBoxImage.Error);
-                e.Handled = true;
-            };
-            AppDomain.CurrentDomain.UnhandledException += (s, e) => Log.Error("appdomain unhandled", e.ExceptionObject as Exception);
             var w = new MainWindow();
             return app.Run(w);
         }

@@ -3,6 +3,7 @@
  * constructor creates that folder. Load returns defaults when there is no file, and Save replaces
  * the file in full.
  */
+using System;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
@@ -24,6 +25,12 @@ namespace DllFix.Core
     public partial class SettingsStore
     {
         private readonly string path;
+
+        /// <summary>用户数据根目录：LocalApplicationData 下的产品目录。</summary>
+        public static string AppDataRoot()
+        {
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppInfo.ProductName);
+        }
 
         public SettingsStore()
         {
