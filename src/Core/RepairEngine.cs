@@ -124,7 +124,7 @@ namespace DllFix.Core
                 };
                 string tmp = local + ".part";
                 bool completed = false;
-                try { wc.DownloadFile(new Uri(url), tmp); completed = true; }
+                try { wc.DownloadFileTaskAsync(new Uri(url), tmp).GetAwaiter().GetResult(); completed = true; }
                 finally
                 {
                     // 不完整的临时文件必须清掉——否则下次会被当成缓存使用
