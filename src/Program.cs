@@ -92,6 +92,15 @@ namespace DllFix
             return app.Run(w);
         }
 
+        /// <summary>让位给新版本：释放单实例锁，新进程才能启动。</summary>
+        internal static void ReleaseSingleInstance()
+        {
+            if (_mutex == null) return;
+            _mutex.ReleaseMutex();
+            _mutex.Close();
+            _mutex = null;
+        }
+
         private static int ScanReport(string outFile)
         {
             var items = new System.Collections.Generic.List<DllFix.Core.CatalogItem>();

@@ -61,6 +61,7 @@ namespace DllFix.Update
 
             var quoted = new string[cleanArgs == null ? 0 : cleanArgs.Length];
             for (int i = 0; i < quoted.Length; i++) quoted[i] = "\"" + cleanArgs[i] + "\"";
+            Program.ReleaseSingleInstance();
             Process.Start(exe, string.Join(" ", quoted));
             Write(logFile, "started: " + exe);
             return true;
