@@ -102,12 +102,14 @@ namespace DllFix.Core
             }
         }
 
-        // Encrypted POST against the dllfix proxy; returns decrypted JSON or "".
+        // Encrypted POST against the dllfix proxy (config.json's server when set); returns decrypted JSON or "".
         private static string Post(string api, string plainJson)
         {
             try
             {
-                HttpWebRequest r = (HttpWebRequest)WebRequest.Create(Host + api);
+                string server = Config.ServerUrl;
+                HttpWebRequest r = (HttpWebRequest)WebRequest.Create(
+                    (string.IsNullOrEmpty(server) ? Host : server + "/api/v1/dllfix/") + api);
                 r.Method = "POST";
                 r.ContentType = "text/plain";
                 r.Timeout = 20000;
