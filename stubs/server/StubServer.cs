@@ -5,12 +5,16 @@
  *   GET  /api/v1/update?version=V    DATA_DIR/update.json, with update=true only when newer than V
  *   POST /api/v1/ping                appends time, machine and version to DATA_DIR/pings.log
  *   GET  /download/PATH              DATA_DIR/download/PATH, 404 when missing
+ *   POST /api/v1/dllfix/oss-download-url   body AES-encrypted as ApiClient writes it; answers
+ *                                    {"download_url":".../KEY"} when oss_key KEY is download/... and
+ *                                    DATA_DIR/KEY is a file, else {}; the answer encrypted alike
  * Start: StubServer.exe PORT DATA_DIR
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Web;
@@ -22,12 +26,14 @@ namespace DllFix.Stubs
     {
         readonly HttpListener _listener = new HttpListener();
         readonly string _data;
+        readonly string _base;
         readonly object _pingLock = new object();
 
         public StubServer(int port, string dataDir)
         {
             _data = dataDir;
-            _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            _base = "http://127.0.0.1:" + port + "/";
+            _listener.Prefixes.Add(_base);
         }
 
         public static int Main(string[] args)
@@ -86,6 +92,16 @@ namespace DllFix.Stubs
                             + " version=" + form["version"] + Environment.NewLine);
                     Send(ctx, 200, "{\"ok\":true}", "application/json");
                 }
+                else if (path == "/api/v1/dllfix/oss-download-url" && req.HttpMethod == "POST")
+                {
+                    string body;
+                    using (var sr = new StreamReader(req.InputStream, Encoding.UTF8)) body = sr.ReadToEnd();
+                    var ask = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(Open(body));
+                    var key = ask.ContainsKey("oss_key") ? Convert.ToString(ask["oss_key"]) : "";
+                    var found = key.StartsWith("download/") && File.Exists(Path.Combine(_data, key));
+                    var answer = found ? new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "download_url", _base + key } }) : "{}";
+                    Send(ctx, 200, Seal(answer), "text/plain");
+                }
                 else if (path.StartsWith("/download/"))
                 {
                     var rel = Uri.UnescapeDataString(path.Substring("/download/".Length));
@@ -111,6 +127,42 @@ namespace DllFix.Stubs
                 foreach (var key in new[] { "version", "url", "sha256", "notes", "mandatory" })
                     if (newest.ContainsKey(key)) answer[key] = newest[key];
             return ser.Serialize(answer);
+        }
+
+        /// <summary>The proxy's body format: base64 of a 16-byte IV, then AES-128-CBC (PKCS7) under the client's key.</summary>
+        static Aes Cipher()
+        {
+            var aes = Aes.Create();
+            aes.Key = Encoding.UTF8.GetBytes("YOUR_16_BYTE_KEY");
+            aes.Mode = CipherMode.CBC;
+            aes.Padding = PaddingMode.PKCS7;
+            return aes;
+        }
+
+        static string Open(string body)
+        {
+            var raw = Convert.FromBase64String(body);
+            using (var aes = Cipher())
+            {
+                var iv = new byte[16];
+                Array.Copy(raw, iv, 16);
+                aes.IV = iv;
+                return Encoding.UTF8.GetString(aes.CreateDecryptor().TransformFinalBlock(raw, 16, raw.Length - 16));
+            }
+        }
+
+        static string Seal(string json)
+        {
+            using (var aes = Cipher())
+            {
+                aes.GenerateIV();
+                var data = Encoding.UTF8.GetBytes(json);
+                var cipher = aes.CreateEncryptor().TransformFinalBlock(data, 0, data.Length);
+                var all = new byte[16 + cipher.Length];
+                Array.Copy(aes.IV, all, 16);
+                Array.Copy(cipher, 0, all, 16, cipher.Length);
+                return Convert.ToBase64String(all);
+            }
         }
 
         static void SendFile(HttpListenerContext ctx, string file, string type)

@@ -145,6 +145,23 @@ namespace DllFix.Tests
         }
 
         [Fact]
+        public void RepairFallsBackToTheAddressTheProxyGives()
+        {
+            var name = Unique(".dll");
+            var tag = Catalog.OsTag() + "/64/";
+            var url = Stub.Url + "/download/DLL/" + tag + name;
+            Directory.CreateDirectory(Path.Combine(Stub.Data, "download", tag));
+            File.WriteAllBytes(Path.Combine(Stub.Data, "download", tag, name + "_encrypt"), Encrypted(PlainDll()));
+            var item = Item(ItemKind.SystemDll, url, Path.Combine(Temp.Dir("repair"), "x.dll"));
+
+            new RepairEngine().Run(new[] { item }, CancellationToken.None);
+
+            Assert.Equal(ItemState.Done, item.State);
+            Assert.Equal(PlainDll(), File.ReadAllBytes(item.FilePath));
+            Assert.Equal(new[] { url, Stub.Url + "/download/" + tag + name + "_encrypt" }, ApiClient.Candidates(url));
+        }
+
+        [Fact]
         public void DownloadOnlyAndDryRunLeaveTheTargetAlone()
         {
             var dir = Temp.Dir("repair");
