@@ -77,7 +77,8 @@ namespace DllFix.Core
             // marker does not block the match.
             if (wantArch.Length > 0 && gotArch.Length > 0 && wantArch != gotArch) return false;
             string wantKey = null, gotKey = null;
-            var keys = new[] { "visualc++", "netdesktopruntime", "netruntime", "netframework" };
+            // Normalize leaves a space between words, so the keys carry them too.
+            var keys = new[] { "visual c++", "net desktop runtime", "net runtime", "net framework" };
             foreach (var k in keys)
             {
                 // Each side takes the first listed key found in it. Both sides must land on the
@@ -108,11 +109,11 @@ namespace DllFix.Core
                 var v = Convert.ToInt32(m.Groups[1].Value);
                 if (!r.Contains(v)) r.Add(v);
             }
-            foreach (Match m in Regex.Matches(normalized, @"(20\d{2})-(20\d{2})"))
+            foreach (Match m in Regex.Matches(normalized, @"(20\d{2})[- ](20\d{2})"))
             {
                 var a = Convert.ToInt32(m.Groups[1].Value);
-                // Adds every year between the two ends of a hyphenated pair, capped at 20 years so
-                // a wide range stays bounded.
+                // Adds every year between the two ends of a pair joined by a hyphen (a space once
+                // Normalize has run), capped at 20 years so a wide range stays bounded.
                 for (int y = a, b = Convert.ToInt32(m.Groups[2].Value); y <= b && y - a < 20; y++)
                     if (!r.Contains(y)) r.Add(y);
             }

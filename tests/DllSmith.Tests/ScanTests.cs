@@ -97,6 +97,8 @@ namespace DllFix.Tests
             const string key = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\DllSmithTestRuntime";
             using (var k = Registry.LocalMachine.CreateSubKey(key))
                 k.SetValue("DisplayName", "DllSmith Test Runtime (x64) - 2.5.1");
+            using (var k = Registry.LocalMachine.CreateSubKey(key + "VC"))
+                k.SetValue("DisplayName", "Microsoft Visual C++ 2015-2022 Redistributable (x64) - 14.38.33130");
             // SystemProbe reads the uninstall names once per process: let it read them again.
             typeof(SystemProbe).GetField("_displayNames", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             try
@@ -109,6 +111,9 @@ namespace DllFix.Tests
                     Item(CheckKind.RegistryDisplayName, displayName: "Nothing Like It"),
                     Item(CheckKind.Both, dll, displayName: "DllSmith Test Runtime (x64)"),
                     Item(CheckKind.Both, dll + ".gone", displayName: "DllSmith Test Runtime (x64)"),
+                    // Same family, a year inside the installed range / outside it.
+                    Item(CheckKind.RegistryDisplayName, displayName: "Microsoft Visual C++ 2017 Redistributable (x64)"),
+                    Item(CheckKind.RegistryDisplayName, displayName: "Microsoft Visual C++ 2013 Redistributable (x64)"),
                 };
 
                 Scanner.Scan(items, null);
@@ -118,10 +123,14 @@ namespace DllFix.Tests
                 Assert.Equal(ItemState.Absent, items[1].State);
                 Assert.Equal(ItemState.Present, items[2].State);
                 Assert.Equal(ItemState.Absent, items[3].State);
+                Assert.Equal(ItemState.Present, items[4].State);
+                Assert.Equal("14.38.33130", items[4].Version);
+                Assert.Equal(ItemState.Absent, items[5].State);
             }
             finally
             {
                 Registry.LocalMachine.DeleteSubKeyTree(key, false);
+                Registry.LocalMachine.DeleteSubKeyTree(key + "VC", false);
                 typeof(SystemProbe).GetField("_displayNames", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             }
         }
