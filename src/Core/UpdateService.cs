@@ -101,6 +101,12 @@ namespace DllFix.Core
                         return false;
                     }
                 }
+                else
+                {
+                    // 没给哈希就无从校验：不运行
+                    Log.Error("update has no sha256", null);
+                    return false;
+                }
                 Log.Info("update downloaded: " + tmp);
                 return true;
             }

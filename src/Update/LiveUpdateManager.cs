@@ -30,8 +30,8 @@ namespace DllFix.Update
                 return false;
             }
             string got = Sha256(newFile);
-            // 与 UpdateService 相同：小写十六进制逐字比较，未给出哈希时不校验
-            if (expected.Length > 0 && !string.Equals(got, expected.ToLowerInvariant(), StringComparison.Ordinal))
+            // 与 UpdateService 相同：小写十六进制逐字比较，未给出哈希时拒绝
+            if (expected.Length == 0 || !string.Equals(got, expected.ToLowerInvariant(), StringComparison.Ordinal))
             {
                 Write(logFile, "sha256 mismatch: " + got);
                 return false;

@@ -82,7 +82,7 @@ namespace DllFix.Tests
         }
 
         [Fact]
-        public void HashMismatchOrNoNewFileLeavesTheExeAlone()
+        public void WrongOrMissingHashOrNoNewFileLeavesTheExeAlone()
         {
             var dir = Temp.Dir("live");
             var newExe = NewBuild(Temp.Dir("build"), Path.Combine(dir, "never.txt"));
@@ -90,6 +90,9 @@ namespace DllFix.Tests
             Assert.False(ApplyToCopy(dir, new[] { "/newfile:" + newExe, "/expectedsha256:" + new string('0', 64) }, new string[0]));
             Assert.Equal(File.ReadAllBytes(typeof(LiveUpdateManager).Assembly.Location), File.ReadAllBytes(Path.Combine(dir, "DllSmith.exe")));
             Assert.False(File.Exists(Path.Combine(dir, "DllSmith.exe.old")));
+            var noHash = Temp.Dir("live");
+            Assert.False(ApplyToCopy(noHash, new[] { "/newfile:" + newExe }, new string[0]));
+            Assert.False(File.Exists(Path.Combine(noHash, "DllSmith.exe.old")));
             Assert.False(LiveUpdateManager.TryApplyUpdateOnStartup(new[] { "-x" }, new[] { "-x" }, "1.3.1"));
         }
     }
