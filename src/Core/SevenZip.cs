@@ -29,8 +29,10 @@ namespace DllFix.Core
             {
                 using (var p = Process.Start(psi))
                 {
+                    // 两个管道同时读：7z 写满 stdout 时不会卡住
+                    var stdout = p.StandardOutput.ReadToEndAsync();
                     string err = p.StandardError.ReadToEnd();
-                    p.StandardOutput.ReadToEnd();
+                    stdout.Wait();
                     p.WaitForExit(600000);
                     if (p.ExitCode != 0) Log.Info("7z exit=" + p.ExitCode + " " + err);
                     return p.ExitCode == 0;
