@@ -77,7 +77,12 @@ namespace DllFix.Core
             if (!File.Exists(local) || new FileInfo(local).Length == 0)
             {
                 DownloadWithFallback(item, local, token);
-                Payload.Normalize(local);
+                // 解不开的加密包不能拿去覆盖 DLL 或运行，也不能留作缓存；压缩包（如 .rar）交给解压判断
+                if (!Payload.Normalize(local) && item.Kind != ItemKind.Archive && !Payload.LooksPlain(local))
+                {
+                    File.Delete(local);
+                    throw new InvalidOperationException("下载的文件无法解密：" + Path.GetFileName(local));
+                }
             }
             else Report(item, 100, "已存在缓存：" + Path.GetFileName(local));
             token.ThrowIfCancellationRequested();
@@ -109,6 +114,8 @@ namespace DllFix.Core
             Report(item, 0, "开始下载");
 
             using (var wc = new WebClient())
+            // 没有进度事件（下载卡住）时也按时限中止
+            using (new Timer(delegate { try { wc.CancelAsync(); } catch { } }, null, MaxDownloadMinutes * 60000, Timeout.Infinite))
             {
                 wc.Headers.Add("User-Agent", "Mozilla/5.0 telriRel-Rebuild/1.0");
                 var start = DateTime.UtcNow;
@@ -125,6 +132,7 @@ namespace DllFix.Core
                 string tmp = local + ".part";
                 bool completed = false;
                 try { wc.DownloadFileTaskAsync(new Uri(url), tmp).GetAwaiter().GetResult(); completed = true; }
+                catch (OperationCanceledException) { throw new TimeoutException("下载超过 " + MaxDownloadMinutes + " 分钟，已中止"); }
                 finally
                 {
                     // 不完整的临时文件必须清掉——否则下次会被当成缓存使用

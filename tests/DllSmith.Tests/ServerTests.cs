@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using DllFix.Core;
 using Xunit;
 
@@ -100,6 +102,8 @@ namespace DllFix.Tests
 
             info.Sha256 = new string('0', 64);
             Assert.False(UpdateService.Download(info, null));
+            info.Sha256 = "";
+            Assert.False(UpdateService.Download(info, null));
         }
 
         [Fact]
@@ -123,18 +127,24 @@ namespace DllFix.Tests
         {
             var target = Path.Combine(Temp.Dir("repair"), "System32", "x.dll");
             var zipName = Unique(".zip");
+            var garbled = Unique(".dll");
             var items = new List<CatalogItem>
             {
                 Item(ItemKind.SystemDll, Stub.Serve(Unique(".dll"), Encrypted(PlainDll())), target),
                 Item(ItemKind.Archive, Stub.Serve(zipName, Zip("inner.txt", "hello"))),
                 Item(ItemKind.Installer, Stub.Url + "/download/" + Unique(".exe")),
+                Item(ItemKind.SystemDll, Stub.Serve(garbled, new byte[40]), target + ".garbled"),
             };
             var engine = new RepairEngine();
-
-            engine.Run(items, CancellationToken.None);
+            // A 7z.exe that fills its output pipe and fails, so the .zip is extracted without it.
+            Directory.CreateDirectory(Path.GetDirectoryName(Paths.SevenZipExe));
+            File.WriteAllText(Paths.SevenZipExe, "#!/bin/sh\nhead -c 300000 /dev/zero\nexit 2\n");
+            Process.Start("chmod", "+x \"" + Paths.SevenZipExe + "\"").WaitForExit();
+            try { Assert.True(Task.Run(() => engine.Run(items, CancellationToken.None)).Wait(60000)); }
+            finally { File.Delete(Paths.SevenZipExe); }
 
             Assert.Equal(2, engine.Success);
-            Assert.Equal(1, engine.Failed);
+            Assert.Equal(2, engine.Failed);
             Assert.Equal(ItemState.Done, items[0].State);
             Assert.Equal(PlainDll(), File.ReadAllBytes(target));
             Assert.Equal(ItemState.Done, items[1].State);
@@ -142,6 +152,9 @@ namespace DllFix.Tests
             Assert.Equal("hello", File.ReadAllText(extracted));
             Assert.Equal(ItemState.Failed, items[2].State);
             Assert.Contains("404", items[2].Detail);
+            Assert.Equal(ItemState.Failed, items[3].State);
+            Assert.False(File.Exists(target + ".garbled"));
+            Assert.False(File.Exists(Path.Combine(Paths.DownloadDir, garbled)));
         }
 
         [Fact]
