@@ -28,6 +28,9 @@ namespace DllFix.Ui
             "\\windows\\prefetch", "\\softwaredistribution", "\\crashdumps",
             "\\microsoft\\windows\\explorer", "\\microsoft\\edge\\user data",
             "\\google\\chrome\\user data", "\\tencent", "\\appdata\\local\\temp" };
+        // 浏览器各配置下、以及 Tencent 下真正会被清理的子目录：扫描只统计这些，与清理一致
+        static readonly string[] BrowserCacheDirs = { "Cache", "Code Cache", "GPUCache", "Service Worker", "CacheStorage" };
+        static readonly string[] TencentCacheDirs = { "temp", "Temp", "Crash", "crash", "log", "Log" };
         /// <summary>
         /// Read by CleanCaches before each selected row, by DeleteTreeContent before and during
         /// each folder's file loop, and by RunRobocopy's polling loop; volatile so a write from the
@@ -117,7 +120,8 @@ namespace DllFix.Ui
         }
 
         /// <summary>
-        /// Sums every root, whether a single file such as MEMORY.DMP or a folder, and appends one
+        /// Sums every root, whether a single file such as MEMORY.DMP or a folder (of a browser
+        /// User Data or a Tencent folder only the subfolders PurgePath clears), and appends one
         /// row only when something was found; missing roots are skipped silently. Path keeps all
         /// roots joined with " ; ", the same separator CleanCaches splits on, so the two must
         /// change together.
@@ -132,6 +136,19 @@ namespace DllFix.Ui
                 if (File.Exists(path))
                 {
                     try { bytes += new FileInfo(path).Length; files++; } catch { }
+                }
+                else if (path.ToLowerInvariant().EndsWith("\\user data"))
+                {
+                    foreach (var prof in SafeDirs(path))
+                        foreach (var sub in BrowserCacheDirs)
+                            if (Directory.Exists(Path.Combine(prof, sub))) MeasureDir(Path.Combine(prof, sub), ref bytes, ref files, 0);
+                }
+                else if (path.ToLowerInvariant().EndsWith("\\tencent"))
+                {
+                    // Matched without case, so on Windows temp and Temp are one folder, counted once.
+                    foreach (var sub in SafeDirs(path))
+                        if (Array.Exists(TencentCacheDirs, n => n.Equals(Path.GetFileName(sub), StringComparison.OrdinalIgnoreCase)))
+                            MeasureDir(sub, ref bytes, ref files, 0);
                 }
                 else MeasureDir(path, ref bytes, ref files, 0);
             }
@@ -287,7 +304,7 @@ namespace DllFix.Ui
                     // subfolders are simply passed over.
                     foreach (var prof in SafeDirs(path))
                     {
-                        foreach (var sub in new[] { "Cache", "Code Cache", "GPUCache", "Service Worker", "CacheStorage" })
+                        foreach (var sub in BrowserCacheDirs)
                         {
                             var p = Path.Combine(prof, sub);
                             if (Directory.Exists(p)) freed += DeleteTree(p, log, onFiles);
@@ -300,7 +317,7 @@ namespace DllFix.Ui
                 {
                     // Both casings are listed; on a case-insensitive file system the second lookup
                     // finds nothing once the first folder is gone.
-                    foreach (var sub in new[] { "temp", "Temp", "Crash", "crash", "log", "Log" })
+                    foreach (var sub in TencentCacheDirs)
                     {
                         var p = Path.Combine(path, sub);
                         if (Directory.Exists(p)) freed += DeleteTree(p, log, onFiles);
@@ -520,10 +537,12 @@ namespace DllFix.Ui
                 if (progress != null) progress(90, "正在创建目录联接…");
                 if (Directory.Exists(src) && Directory.GetFileSystemEntries(src).Length > 0)
                     return "源目录仍有残留文件，未创建联接";
+                // mklink /J 不能建在已存在的目录上：先删掉已空的源目录
+                try { Directory.Delete(src, false); } catch { }
                 string linkOut = RunCmd("mklink /J \"" + src + "\" \"" + dst + "\"");
-                // The link is judged by the source path existing again; if it does not, the files
+                // The link is judged by the source path being a link again; if it is not, the files
                 // are moved back with a second robocopy run that reports no progress.
-                if (!Directory.Exists(src))
+                if (!IsJunction(src))
                 {
                     // 联接没建成功且源目录又空了：尝试把内容搬回来，避免用户看不到文件
                     RunRobocopy(dst + "\\", src + "\\", "/E /MOVE /R:1 /W:1 /NFL /NDL /NJH /NJS /NP", 0, 0, 0, null);
@@ -558,11 +577,12 @@ namespace DllFix.Ui
             var sb = new StringBuilder();
             using (var p = Process.Start(psi))
             {
-                new Thread(delegate()
+                var reader = new Thread(delegate()
                 {
                     try { string l; while ((l = p.StandardOutput.ReadLine()) != null) sb.AppendLine(l); }
                     catch { }
-                }) { IsBackground = true }.Start();
+                }) { IsBackground = true };
+                reader.Start();
 
                 // A total of 0 becomes 1 to avoid dividing by zero, and the percent is capped at
                 // `to`.
@@ -586,6 +606,7 @@ namespace DllFix.Ui
                     // A bounded wait after the loop gives a killed or finishing process time to
                     // exit before the handle is disposed.
                     p.WaitForExit(8000);
+                    reader.Join(8000);   // sb 读完输出后才交给调用方
                 }
                 catch { }
             }
