@@ -141,7 +141,10 @@ namespace DllFix.Ui
                 {
                     foreach (var prof in SafeDirs(path))
                         foreach (var sub in BrowserCacheDirs)
-                            if (Directory.Exists(Path.Combine(prof, sub))) MeasureDir(Path.Combine(prof, sub), ref bytes, ref files, 0);
+                        {
+                            var p = Path.Combine(prof, sub);
+                            if (Directory.Exists(p)) MeasureDir(p, ref bytes, ref files, 0);
+                        }
                 }
                 else if (path.ToLowerInvariant().EndsWith("\\tencent"))
                 {
