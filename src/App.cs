@@ -118,8 +118,7 @@ namespace DllFix
         }
 
         /// <summary>
-        /// Falls back to a fixed string equal to AppInfo.Version only when reflection itself
-        /// throws.
+        /// Falls back to AppInfo.Version only when reflection itself throws.
         /// </summary>
         private static string GetCurrentVersion()
         {
@@ -136,7 +135,7 @@ namespace DllFix
             }
             catch
             {
-                return "1.3.1";
+                return AppInfo.Version;
             }
         }
     }

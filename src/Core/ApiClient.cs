@@ -68,13 +68,13 @@ namespace DllFix.Core
             string baseUrl = Config.ServerUrl;
             if (string.IsNullOrEmpty(baseUrl)) return;
             string body = "machine=" + Uri.EscapeDataString(SystemProbe.MachineGuid())
-                        + "&version=" + Uri.EscapeDataString("1.3.1");
+                        + "&version=" + Uri.EscapeDataString(AppInfo.Version);
             byte[] data = Encoding.UTF8.GetBytes(body);
             HttpWebRequest r = (HttpWebRequest)WebRequest.Create(baseUrl + "/api/v1/ping");
             r.Method = "POST";
             r.ContentType = "application/x-www-form-urlencoded";
             r.Timeout = 8000;
-            r.UserAgent = "DllSmith/1.3.1";
+            r.UserAgent = "DllSmith/" + AppInfo.Version;
             r.ContentLength = data.Length;
             using (Stream s = r.GetRequestStream()) s.Write(data, 0, data.Length);
             using (var resp = (HttpWebResponse)r.GetResponse())

@@ -24,7 +24,7 @@ namespace DllFix.Core
             // 同一天的多次进程落在同一份文件里，方便整段排查。
             _file = Path.Combine(Paths.LogDir, "rebuild-" + DateTime.Now.ToString("yyyyMMdd") + ".log");
             Info("==================================================");
-            Info("4DDiG DLL Fixer Rebuild start, version 1.3.1");
+            Info("4DDiG DLL Fixer Rebuild start, version " + AppInfo.Version);
             Info("base=" + Paths.BaseDir);
             Info("os=" + Environment.OSVersion + " 64bit=" + Environment.Is64BitOperatingSystem
                 + " elevated=" + SystemProbe.IsElevated);

@@ -65,7 +65,7 @@ namespace DllFix.Core
             {
                 string tmp = Path.Combine(Path.GetTempPath(), "DllSmith-" + info.Version + ".exe");
                 var r = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(info.Url);
-                r.UserAgent = "DllSmith/1.3.1";
+                r.UserAgent = "DllSmith/" + AppInfo.Version;
                 r.Timeout = 30000;
                 r.ReadWriteTimeout = 60000;
                 using (var resp = (System.Net.HttpWebResponse)r.GetResponse())
