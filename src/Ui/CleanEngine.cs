@@ -129,9 +129,8 @@ namespace DllFix.Ui
         static void Add(List<CleanItem> list, Action<string> log, string name, string detail, string[] roots, bool recommended)
         {
             long bytes = 0; int files = 0;
-            foreach (var raw in roots)
+            foreach (var path in roots)
             {
-                string path = raw;
                 if (!Directory.Exists(path) && !File.Exists(path)) continue;
                 if (File.Exists(path))
                 {
@@ -259,9 +258,8 @@ namespace DllFix.Ui
                     it.Percent = pct;
                 };
                 var roots = (it.Path ?? "").Split(new[] { " ; " }, StringSplitOptions.RemoveEmptyEntries);
-                foreach (var rawRoot in roots)
+                foreach (var root in roots)
                 {
-                    var root = rawRoot;
                     // An exception on one root is logged, and the remaining roots of the row are
                     // still tried.
                     try { freedIt += PurgePath(root, log, fileDone); }
@@ -503,14 +501,13 @@ namespace DllFix.Ui
 
             try
             {
-                // Despite the names, srcDrive is the target's root and srcDrive2 the source's; a
-                // move within one drive would not change its free space, so that case is refused.
-                string srcDrive = Path.GetPathRoot(Path.GetFullPath(targetRoot));
-                string srcDrive2 = Path.GetPathRoot(Path.GetFullPath(src));
-                if (string.Equals(srcDrive, srcDrive2, StringComparison.OrdinalIgnoreCase))
+                // A move within one drive would not change its free space, so that case is refused.
+                string dstDrive = Path.GetPathRoot(Path.GetFullPath(targetRoot));
+                string srcDrive = Path.GetPathRoot(Path.GetFullPath(src));
+                if (string.Equals(dstDrive, srcDrive, StringComparison.OrdinalIgnoreCase))
                     return "目标目录不能在同一磁盘";
 
-                var di = new DriveInfo(srcDrive);
+                var di = new DriveInfo(dstDrive);
                 if (!di.IsReady) return "目标磁盘不可用";
                 // A 200 MB margin is added: a 3 GB folder needs 3 GB + 200 MB free on the target
                 // drive.
@@ -599,7 +596,7 @@ namespace DllFix.Ui
                         break;
                     }
                     long done = DirSize(dst);
-                    int pct = from + (int)((to - from) * (long)done / total);
+                    int pct = from + (int)((to - from) * done / total);
                     if (pct > to) pct = to;
                     if (progress != null) progress(pct, "复制中 " + FormatSize(done) + " / " + FormatSize(totalBytes));
                     Thread.Sleep(600);
