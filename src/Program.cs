@@ -116,23 +116,23 @@ namespace DllFix
             finally { if (disabled) DllFix.Core.Wow64.Enable(); }
 
             var sb = new System.Text.StringBuilder();
-            var cat = new System.Text.StringBuilder();
-            int a = 0, f = 0;
+            var missingLines = new System.Text.StringBuilder();
+            int absent = 0, present = 0;
             var perCat = new System.Collections.Generic.Dictionary<string, int[]>();
             foreach (var it in items)
             {
                 bool missing = it.State == DllFix.Core.ItemState.Absent;
-                if (missing) a++; else f++;
+                if (missing) absent++; else present++;
                 if (!perCat.ContainsKey(it.Category)) perCat[it.Category] = new int[2];
                 perCat[it.Category][missing ? 0 : 1]++;
                 if (missing)
-                    cat.AppendLine(string.Format("[缺失] {0,-8} {1,-30} arch={2} path={3}", it.Category, it.Name, it.Arch, it.Where));
+                    missingLines.AppendLine(string.Format("[缺失] {0,-8} {1,-30} arch={2} path={3}", it.Category, it.Name, it.Arch, it.Where));
             }
-            sb.AppendLine("total=" + items.Count + " absent=" + a + " present=" + f);
+            sb.AppendLine("total=" + items.Count + " absent=" + absent + " present=" + present);
             foreach (var kv in perCat)
                 sb.AppendLine("  " + kv.Key + ": absent=" + kv.Value[0] + " present=" + kv.Value[1]);
             sb.AppendLine("---- 缺失明细 ----");
-            System.IO.File.WriteAllText(outFile, sb.ToString() + cat.ToString(), System.Text.Encoding.UTF8);
+            System.IO.File.WriteAllText(outFile, sb.ToString() + missingLines.ToString(), System.Text.Encoding.UTF8);
             Console.WriteLine(sb.ToString());
             return 0;
         }
