@@ -30,32 +30,32 @@ namespace DllFix
 
             if (args != null && args.Length >= 1 && args[0] == "--preview-update")
             {
-                var app2 = new Application();
-                app2.ShutdownMode = ShutdownMode.OnLastWindowClose;
+                var previewApp = new Application();
+                previewApp.ShutdownMode = ShutdownMode.OnLastWindowClose;
                 var info = new DllFix.Core.UpdateInfo();
                 info.HasUpdate = true;
                 info.Version = "1.0.4";
                 var dlg = new DllFix.Ui.UpdateDialog(info);
                 dlg.SetProgress(38, 1084000L, 2854000L);
                 dlg.Show();
-                return app2.Run(dlg);
+                return previewApp.Run(dlg);
             }
 
             if (args != null && args.Length >= 1 && args[0] == "--clean-cancel-test")
             {
-                string td = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "DllSmithCancelTest");
-                try { System.IO.Directory.Delete(td, true); } catch {}
-                System.IO.Directory.CreateDirectory(td);
+                string testDir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "DllSmithCancelTest");
+                try { System.IO.Directory.Delete(testDir, true); } catch {}
+                System.IO.Directory.CreateDirectory(testDir);
                 for (int d = 0; d < 40; d++)
                 {
-                    string dd = System.IO.Path.Combine(td, "d" + d);
-                    System.IO.Directory.CreateDirectory(dd);
+                    string subDir = System.IO.Path.Combine(testDir, "d" + d);
+                    System.IO.Directory.CreateDirectory(subDir);
                     for (int f = 0; f < 200; f++)
-                        System.IO.File.WriteAllText(System.IO.Path.Combine(dd, "f" + f + ".tmp"), new string('x', 4096));
+                        System.IO.File.WriteAllText(System.IO.Path.Combine(subDir, "f" + f + ".tmp"), new string('x', 4096));
                 }
-                int beforeCount = System.IO.Directory.GetFiles(td, "*", System.IO.SearchOption.AllDirectories).Length;
+                int beforeCount = System.IO.Directory.GetFiles(testDir, "*", System.IO.SearchOption.AllDirectories).Length;
                 var item = new DllFix.Ui.CleanItem();
-                item.Name = "沙盒取消测试"; item.Path = td; item.Files = beforeCount; item.Selected = true;
+                item.Name = "沙盒取消测试"; item.Path = testDir; item.Files = beforeCount; item.Selected = true;
                 DllFix.Ui.CleanEngine.CancelRequested = false;
                 var t = new System.Threading.Thread(delegate()
                 {
@@ -70,11 +70,11 @@ namespace DllFix
                 bool cancelled = DllFix.Ui.CleanEngine.CancelRequested;
                 DllFix.Ui.CleanEngine.CancelRequested = false;
                 int afterCount = 0;
-                try { afterCount = System.IO.Directory.GetFiles(td, "*", System.IO.SearchOption.AllDirectories).Length; } catch {}
+                try { afterCount = System.IO.Directory.GetFiles(testDir, "*", System.IO.SearchOption.AllDirectories).Length; } catch {}
                 string report = "before=" + beforeCount + " after=" + afterCount + " freed=" + (freed / 1024) + "KB cancelFlag=" + cancelled + " stoppedEarly=" + (afterCount > 0);
                 Console.WriteLine(report);
                 System.IO.File.WriteAllText(System.IO.Path.Combine(DllFix.Core.Paths.LogDir, "clean-cancel-test.txt"), report);
-                try { System.IO.Directory.Delete(td, true); } catch {}
+                try { System.IO.Directory.Delete(testDir, true); } catch {}
                 return 0;
             }
 
